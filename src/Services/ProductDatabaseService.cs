@@ -248,8 +248,8 @@ namespace LanmeLor.Services
             var buffer = new byte[81920];
             int lastReportedPercentage = -1;
 
-            await using var contentStream = await response.Content.ReadAsStreamAsync(cancellationToken);
-            await using var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None, buffer.Length, true);
+            using var contentStream = await response.Content.ReadAsStreamAsync(cancellationToken);
+            using var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None, buffer.Length, true);
 
             int bytesRead;
             while ((bytesRead = await contentStream.ReadAsync(buffer.AsMemory(0, buffer.Length), cancellationToken)) > 0)
@@ -288,7 +288,7 @@ namespace LanmeLor.Services
 
         private static async Task VerifyHashAsync(string path, string expectedSha256, CancellationToken cancellationToken)
         {
-            await using var stream = File.OpenRead(path);
+            using var stream = File.OpenRead(path);
             // ToHexString gives uppercase hex. The comparison ignores case and surrounding
             // whitespace in the manifest value.
             var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken));
@@ -302,9 +302,9 @@ namespace LanmeLor.Services
 
         private static async Task DecompressAsync(string gzPath, string csvPath, CancellationToken cancellationToken)
         {
-            await using var input = File.OpenRead(gzPath);
-            await using var gzip = new GZipStream(input, CompressionMode.Decompress);
-            await using var output = new FileStream(csvPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
+            using var input = File.OpenRead(gzPath);
+            using var gzip = new GZipStream(input, CompressionMode.Decompress);
+            using var output = new FileStream(csvPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
 
             await gzip.CopyToAsync(output, cancellationToken);
         }
