@@ -19,9 +19,9 @@ namespace LanmeLor.Services
     /// </summary>
     public class ProductDatabaseService : IDisposable
     {
-        // Hardcoded update host.
+        // The update host of the viewer's own updates (UpdateService.UpdateUrl).
         private static readonly string ProductsBaseUrl =
-            "https://updates.viewer.example".TrimEnd('/') + "/products/";
+            UpdateService.UpdateUrl.TrimEnd('/') + "/products/";
         /// <summary>
         /// The manifest is fetched fresh on every check and download. The data file it names is
         /// resolved relative to ProductsBaseUrl.

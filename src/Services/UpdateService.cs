@@ -12,9 +12,11 @@ namespace LanmeLor.Services
     internal static class UpdateService
     {
         /// <summary>
-        /// Hardcoded base URL of the update feed.
+        /// Base URL of the update feed: the environment variable LANMELOR_UPDATE_URL when it is
+        /// set, else the default address.
         /// </summary>
-        public const string UpdateUrl = "https://updates.viewer.example";
+        public static readonly string UpdateUrl =
+            Environment.GetEnvironmentVariable("LANMELOR_UPDATE_URL") ?? "https://updates.viewer.example";
 
         public enum UpdateState
         {
