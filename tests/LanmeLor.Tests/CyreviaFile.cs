@@ -29,7 +29,7 @@ namespace LanmeLor.Tests
             Rec('1', (1, "1234567"), (8, "12345678901"), (19, "202403"), (28, major), (30, minor), (54, tuh), (55, tuhFollows));
 
         public static string Prescription(string number = "00000001", string delivery = "20240315", string rid = "") =>
-            Rec('2', (1, number), (41, delivery), (65, rid));
+            Rec('2', (1, number), (12, "100"), (41, delivery), (65, rid));
 
         public static string Patient(string number = "00000001", string lastName = "JANSSENS", string firstName = "AN",
             string birth = "19500101", string gender = "2", string schema = "", string schemaDate = "") =>
