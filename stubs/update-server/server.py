@@ -23,7 +23,8 @@ here = os.path.dirname(os.path.abspath(__file__))
 
 def publish(root):
     with open(os.path.join(here, "products.csv"), "rb") as f:
-        data = f.read()
+        # Lines starting with # describe the file and are not published.
+        data = b"".join(line for line in f if not line.startswith(b"#"))
     rows = list(csv.DictReader(data.decode("utf-8").splitlines(), delimiter=";"))
     version = next((r["DATAVERSIE"].strip() for r in rows if r.get("DATAVERSIE", "").strip()), "")
     name = f"products-{version}.csv.gz"

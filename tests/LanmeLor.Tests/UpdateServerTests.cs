@@ -75,7 +75,7 @@ namespace LanmeLor.Tests
 
     public class UpdateServerTests : IClassFixture<UpdateServer>
     {
-        private const string Products = "CNK;OMSCHRIJVINGNL;DATAVERSIE\n1234567;DAFALGAN 500 MG;{0}\n7654321;\"IBUPROFEN; 400 MG\";{0}\n";
+        private const string Products = "CNK;OMSCHRIJVINGNL;DATAVERSIE\n1234567;PARACETAMOL 500 MG;{0}\n7654321;\"IBUPROFEN; 400 MG\";{0}\n";
         private readonly UpdateServer _server;
 
         public UpdateServerTests(UpdateServer server) => _server = server;
@@ -102,7 +102,7 @@ namespace LanmeLor.Tests
             using var restarted = new ProductDatabaseService();
             await restarted.LoadExistingDatabaseAsync();
             Assert.Equal((2, "2026.11"), (restarted.ProductCount, restarted.Version));
-            Assert.Equal("DAFALGAN 500 MG", restarted.GetProductDescription("1234567"));
+            Assert.Equal("PARACETAMOL 500 MG", restarted.GetProductDescription("1234567"));
             Assert.False(await restarted.DownloadLatestProductFileAsync());
         }
 
@@ -123,7 +123,7 @@ namespace LanmeLor.Tests
             Assert.Contains("geen producten", empty.Message);
 
             Assert.Equal(installed, File.ReadAllText(LiveDatabasePath));
-            Assert.Equal(("2026.01", "DAFALGAN 500 MG"), (service.Version, service.GetProductDescription("1234567")));
+            Assert.Equal(("2026.01", "PARACETAMOL 500 MG"), (service.Version, service.GetProductDescription("1234567")));
 
             _server.Publish("2026.04", string.Format(Products, "2026.04"), file: "..%2Fproducts.csv.gz");
             Assert.Equal(ProductDatabaseService.RemoteState.CheckFailed, await service.CheckForNewVersionAsync());
