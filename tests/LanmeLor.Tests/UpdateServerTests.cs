@@ -125,7 +125,7 @@ namespace LanmeLor.Tests
             Assert.Equal(installed, File.ReadAllText(LiveDatabasePath));
             Assert.Equal(("2026.01", "PARACETAMOL 500 MG"), (service.Version, service.GetProductDescription("1234567")));
 
-            _server.Publish("2026.04", string.Format(Products, "2026.04"), file: "..%2Fproducts.csv.gz");
+            _server.Publish("2026.04", string.Format(Products, "2026.04"), file: "../products.csv.gz");
             Assert.Equal(ProductDatabaseService.RemoteState.CheckFailed, await service.CheckForNewVersionAsync());
             Assert.Contains("onvolledig", service.LastCheckError);
 
