@@ -190,6 +190,7 @@ namespace LanmeLor.Forms
             }
             
             _cancellationTokenSource?.Dispose();
+            _cancellationTokenSource = null;
             base.OnFormClosing(e);
         }
     }
