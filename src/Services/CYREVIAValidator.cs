@@ -81,7 +81,7 @@ public class CYREVIAValidator
         }
         else if (!fileInfo.IsKnownProtocolVersion)
         {
-            var knownMaximum = System.Linq.Enumerable.Max(CYREVIAFileInfo.KnownProtocolVersions);
+            var knownMaximum = CYREVIAFileInfo.KnownProtocolVersions.Max();
             // A version newer than every known version is treated with the rules of the highest
             // known version. An unknown version below that maximum gets a warning that it is not
             // fully supported.
