@@ -123,8 +123,8 @@ public class ExportServiceSimple
 
         // The escaping step runs after the apostrophe is added, so the quoted value keeps the
         // prefix. Embedded quotes are doubled, e.g. a"b becomes "a""b".
-        var containsSeparator = value.Contains(separator) || value.Contains('"') || value.Contains('\n') || value.Contains('\r');
-        return containsSeparator ? $"\"{value.Replace("\"", "\"\"")}\"" : value;
+        var needsQuoting = value.Contains(separator) || value.Contains('"') || value.Contains('\n') || value.Contains('\r');
+        return needsQuoting ? $"\"{value.Replace("\"", "\"\"")}\"" : value;
     }
 
     // Escapet aanhalingstekens, backslashes en controletekens voor gebruik binnen een JSON-string.
